@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
+using System.Diagnostics;
+
+namespace EvdaraWService
+{
+    public static class ProcessExtensions
+    {
+        /// <summary>
+        /// Returns direct children only. If a child exits before GetProcessById runs, the whole
+        /// call throws.
+        /// </summary>
+        public static IList<Process> GetChildProcesses(this Process process)
+        {
+            return new ManagementObjectSearcher(string.Format("Select * From Win32_Process Where ParentProcessID={0}", process.Id))
+              .Get()
+              .Cast<ManagementObject>()
+              .Select(mo => Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])))
+              .ToList();
+        }
+    }
+}

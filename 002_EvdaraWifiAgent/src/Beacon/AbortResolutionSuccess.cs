@@ -1,0 +1,9 @@
+namespace Evdara.WifiAgent.Beacon;
+
+/// <summary>
+/// Abort resolution that carries the beacon interface to continue with.
+/// </summary>
+internal record AbortResolutionSuccess : AbortResolutionResult, IEquatable<AbortResolutionSuccess>
+{
+    public AbortResolutionSuccess(IBeaconInterface finalBeaconInterface) : base(finalBeaconInterface) {}
+}

@@ -1,0 +1,8 @@
+namespace Evdara.WifiAgent;
+
+/// <summary>
+/// Event Log metadata.
+/// </summary>
+public class LogMetadata
+{
+}
