@@ -42,8 +42,8 @@ namespace EvdaraWService
             try
             {
                 string directoryBase = AppDomain.CurrentDomain.BaseDirectory;
-                // runProcess builds paths by concatenation, so this relies on BaseDirectory ending
-                // with a separator.
+                // runProcess joins paths with Path.Combine, so BaseDirectory may end with or without
+                // a separator.
                 exePath = directoryBase;
 
                 Logger.LogByID(1001, new string[] { directoryBase });
@@ -253,7 +253,7 @@ namespace EvdaraWService
             try
             {
                 System.Diagnostics.ProcessStartInfo pStart = new System.Diagnostics.ProcessStartInfo();
-                pStart.FileName = exePath + processName  + ".exe";
+                pStart.FileName = System.IO.Path.Combine(exePath, processName + ".exe");
                 pStart.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                 pStart.WorkingDirectory = exePath;
                 pStart.UseShellExecute = true;

@@ -96,7 +96,7 @@ namespace EvdaraWService
         {
             string fileName = "config.json";
             string directoryBase = AppDomain.CurrentDomain.BaseDirectory;
-            string fullPath = Path.Combine(directoryBase + fileName);
+            string fullPath = Path.Combine(directoryBase, fileName);
 
             LogByID(2002, new string[] { fullPath, File.Exists(fullPath).ToString()});
 
@@ -132,7 +132,7 @@ namespace EvdaraWService
             string directoryBase = AppDomain.CurrentDomain.BaseDirectory;
 
 
-            string fullPath = Path.Combine(directoryBase + filePath);
+            string fullPath = Path.Combine(directoryBase, filePath);
 
             // Log with explicit IDs is used because LogStrings is not loaded yet.
             Log("Evdara-WindowsService", $"installPath: {directoryBase})", EventLogEntryType.Information, 2003, 2);

@@ -23,6 +23,52 @@ public static class BeaconerMain
         return new BeaconerContext(cs, c.Reader, t);
     }
 
+    /// <summary>
+    /// Answers status requests with the given state and applies a new SSID intent. Returns true
+    /// when a new SSID was applied. The wait loop below and every Beaconer state share it.
+    /// </summary>
+    internal static async Task<bool> ServeRequests(BeaconerControlState controlState, System.Threading.Channels.Channel<Messages.Notification> notificationChannel, SsidMessaging.Codec ssidCodec, Messages.State state)
+    {
+        // Events are reset before their flags or intent are read, so a signal arriving during
+        // processing wakes the next wait.
+        controlState.StatusRequested.Reset();
+        if (controlState.StateRequested) {
+            await notificationChannel.Writer.WriteAsync(new StateNotification(state));
+            controlState.StateRequested = false;
+        }
+        if (controlState.SsidRequested) {
+            await notificationChannel.Writer.WriteAsync(new SsidNotification(controlState.ActualSsid ?? ""));
+            controlState.SsidRequested = false;
+        }
+        if (controlState.MacRequested) {
+            await notificationChannel.Writer.WriteAsync(new MacNotification(controlState.ActualMac));
+            controlState.MacRequested = false;
+        }
+        controlState.IntentChanged.Reset();
+        var nextSsidIntent = controlState.IntendedSsid;
+        // Reference comparison: only a new intent object is applied; an invalid static name
+        // leaves the current source unchanged.
+        if (nextSsidIntent != null && nextSsidIntent != controlState.ActualSsidSource) {
+            if (nextSsidIntent is SsidStaticIntent sStatic) {
+                if (SsidMessaging.Codec.IsValidSsid(sStatic.Ssid)) {
+                    controlState.ActualSsidSource = nextSsidIntent;
+                    controlState.ActualSsid = sStatic.Ssid;
+                    Logger.LogByID(54002, sStatic.Ssid);
+                }
+            } else if (nextSsidIntent is SsidSensorDataIntent sSensor) {
+                var ssid = ssidCodec.EncodeSensorData(sSensor.SensorData);
+                controlState.ActualSsidSource = nextSsidIntent;
+                controlState.ActualSsid = ssid;
+                Logger.LogByID(54002, ssid);
+            }
+            if (controlState.ActualSsid != null) {
+                await notificationChannel.Writer.WriteAsync(new SsidNotification(controlState.ActualSsid));
+            }
+            return controlState.ActualSsidSource == nextSsidIntent;
+        }
+        return false;
+    }
+
     private static async Task Run(BeaconerControlState controlState, System.Threading.Channels.Channel<Messages.Notification> notificationChannel)
     {
         var ssidCodec = new SsidMessaging.Codec();
@@ -56,42 +102,7 @@ public static class BeaconerMain
                 // After the first load, later loads pass the time of the previous attempt.
                 sensorBase = DateTime.Now;
             }
-            // Events are reset before their flags or intent are read, so a signal arriving during
-            // processing wakes the next wait.
-            controlState.StatusRequested.Reset();
-            if (controlState.StateRequested) {
-                await notificationChannel.Writer.WriteAsync(new StateNotification(Messages.State.Created));
-                controlState.StateRequested = false;
-            }
-            if (controlState.SsidRequested) {
-                await notificationChannel.Writer.WriteAsync(new SsidNotification(controlState.ActualSsid ?? ""));
-                controlState.SsidRequested = false;
-            }
-            if (controlState.MacRequested) {
-                await notificationChannel.Writer.WriteAsync(new MacNotification(controlState.ActualMac));
-                controlState.MacRequested = false;
-            }
-            controlState.IntentChanged.Reset();
-            var nextSsidIntent = controlState.IntendedSsid;
-            // Reference comparison: only a new intent object is applied; an invalid static name
-            // leaves the current source unchanged.
-            if (nextSsidIntent != null && nextSsidIntent != controlState.ActualSsidSource) {
-                if (nextSsidIntent is SsidStaticIntent sStatic) {
-                    if (SsidMessaging.Codec.IsValidSsid(sStatic.Ssid)) {
-                        controlState.ActualSsidSource = nextSsidIntent;
-                        controlState.ActualSsid = sStatic.Ssid;
-                        Logger.LogByID(54002, sStatic.Ssid);
-                    }
-                } else if (nextSsidIntent is SsidSensorDataIntent sSensor) {
-                    var ssid = ssidCodec.EncodeSensorData(sSensor.SensorData);
-                    controlState.ActualSsidSource = nextSsidIntent;
-                    controlState.ActualSsid = ssid;
-                    Logger.LogByID(54002, ssid);
-                }
-                if (controlState.ActualSsid != null) {
-                    await notificationChannel.Writer.WriteAsync(new SsidNotification(controlState.ActualSsid));
-                }
-            }
+            await ServeRequests(controlState, notificationChannel, ssidCodec, Messages.State.Created);
             // Wakes on intent change, status request, or after at most one second so the key load
             // is retried.
             await Task.WhenAny([.. new Task[] { Task.Delay(1000), controlState.IntentChanged.WaitAsync(), controlState.StatusRequested.WaitAsync() }]);

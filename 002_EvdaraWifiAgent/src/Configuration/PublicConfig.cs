@@ -6,6 +6,8 @@ namespace Evdara.WifiAgent.Configuration;
 class PublicConfig
 {
     public PublicLoggingSection? Logging { get; set; }
+
+    public MqttSection? Mqtt { get; set; }
 }
 
 class PublicLoggingSection

@@ -1,6 +1,4 @@
-using Evdara.WifiAgent.Control;
 using Evdara.WifiAgent.Scan.Messages;
-using Evdara.WifiAgent.Scan.Settings;
 using Evdara.WifiAgent.Scan.Windows;
 using Evdara.WifiAgent.SsidMessaging;
 using Evdara.WifiAgent.Windows;
@@ -25,6 +23,38 @@ namespace Evdara.WifiAgent.Scan
         }
 
         /// <summary>
+        /// Answers status requests with the given state and applies a new interval intent. The
+        /// startup loop below and every Scanner stage share it.
+        /// </summary>
+        internal static async Task ServeRequests(ScannerControlState controlState, Channel<Notification> notificationChannel, State state)
+        {
+            // Events are reset before their flags and values are read, so a change made during
+            // this pass sets the event again and the wait below returns at once instead of
+            // losing it.
+            controlState.StatusRequested.Reset();
+            if (controlState.StateRequested)
+            {
+                await notificationChannel.Writer.WriteAsync(new StateNotification(state));
+                controlState.StateRequested = false;
+            }
+            if (controlState.IntervalRequested && controlState.ActualScanInterval is not null)
+            {
+                await notificationChannel.Writer.WriteAsync(new IntervalNotification(controlState.ActualScanInterval.Value));
+                controlState.IntervalRequested = false;
+            }
+            controlState.IntentChanged.Reset();
+            var currentInterval = controlState.IntendedScanInterval;
+            // The loop ends only once a non-null interval has been copied to
+            // ActualScanInterval; until then the agent stays in Created and only answers state
+            // requests.
+            if (currentInterval != controlState.ActualScanInterval)
+            {
+                controlState.ActualScanInterval = currentInterval;
+                if (currentInterval is not null) await notificationChannel.Writer.WriteAsync(new IntervalNotification(currentInterval.Value));
+            }
+        }
+
+        /// <summary>
         /// Runs on a pool thread until the scanner chain ends; the channel is completed only after
         /// that, which tells readers no more notifications will come.
         /// </summary>
@@ -35,25 +65,7 @@ namespace Evdara.WifiAgent.Scan
             await notificationChannel.Writer.WriteAsync(new StateNotification(State.Created));
             while (controlState.ActualScanInterval is null)
             {
-                // Events are reset before their flags and values are read, so a change made during
-                // this pass sets the event again and the wait below returns at once instead of
-                // losing it.
-                controlState.StatusRequested.Reset();
-                if (controlState.StateRequested)
-                {
-                    await notificationChannel.Writer.WriteAsync(new StateNotification(State.Created));
-                    controlState.StateRequested = false;
-                }
-                controlState.IntentChanged.Reset();
-                var currentInterval = controlState.IntendedScanInterval;
-                // The loop ends only once a non-null interval has been copied to
-                // ActualScanInterval; until then the agent stays in Created and only answers state
-                // requests.
-                if (currentInterval != controlState.ActualScanInterval)
-                {
-                    controlState.ActualScanInterval = currentInterval;
-                    if (currentInterval is not null) await notificationChannel.Writer.WriteAsync(new IntervalNotification(currentInterval.Value));
-                }
+                await ServeRequests(controlState, notificationChannel, State.Created);
 
                 // The one-second delay bounds the wait even if an event signal is missed.
                 await Task.WhenAny(

@@ -2,16 +2,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.NetworkInformation;
 using System.Threading.Channels;
 using Windows.Devices.WiFiDirect;
-using Windows.Networking;
-using Windows.Networking.Connectivity;
-using Windows.Networking.Sockets;
-using Windows.Storage.Streams;
 using Evdara.WifiAgent.Beacon.Messages;
-using Evdara.WifiAgent.CommandLine;
 using Evdara.WifiAgent.Event;
 using Evdara.WifiAgent.Windows;
-using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.Devices.WiFiDirect.Services;
 
 using Evdara.WifiAgent.Beacon;
 
@@ -39,7 +32,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
             {
                 var wfdPublisher = new WiFiDirectAdvertisementPublisher();
                 wfdPublisher.Advertisement.ListenStateDiscoverability = WiFiDirectAdvertisementListenStateDiscoverability.Intensive;
-                wfdPublisher.Advertisement.IsEvdarausGroupOwnerEnabled = true;
+                wfdPublisher.Advertisement.IsAutonomousGroupOwnerEnabled = true;
                 wfdPublisher.Advertisement.LegacySettings.IsEnabled = true;
 
 

@@ -1,4 +1,3 @@
-using Evdara.WifiAgent.Interface;
 using Evdara.WifiAgent.Windows;
 using System;
 using System.Linq;
