@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,7 +9,6 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
 using EvdaraWService;
-using WindowsService1;
 using Xunit;
 
 /// <summary>
@@ -164,7 +165,9 @@ public class ServiceTests : IDisposable
     [Fact]
     public void InstallerRunsEvdaraServiceAsLocalSystemAutomatically()
     {
-        var installers = new ProjectInstaller().Installers;
+        // As installutil does: the service assembly's [RunInstaller(true)] type.
+        var installerType = typeof(EvdaraService).Assembly.GetTypes().Single(t => t.GetCustomAttribute<RunInstallerAttribute>()?.RunInstaller == true);
+        var installers = ((Installer)Activator.CreateInstance(installerType)).Installers;
         Assert.Equal(ServiceAccount.LocalSystem, installers.OfType<ServiceProcessInstaller>().Single().Account);
         var installer = installers.OfType<ServiceInstaller>().Single();
         Assert.Equal("EvdaraService", installer.ServiceName);

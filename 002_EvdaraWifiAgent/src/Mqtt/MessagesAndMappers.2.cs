@@ -28,8 +28,8 @@ public static class Mappers
     {
         switch (topic.StartsWith(TopicRoot) ? topic[TopicRoot.Length..] : topic)
         {
-            case "in/beacon/state" when Enum.TryParse<Beacon.Messages.State>(payload, true, out var state):
-                beaconer.IntendedState = state;
+            case "in/beacon/state" when payload is "Started" or "Stopped":
+                beaconer.IntendedState = Enum.Parse<Beacon.Messages.State>(payload);
                 return true;
             case "in/beacon/ssid":
                 beaconer.IntendedSsid = new SsidStaticIntent(payload);
@@ -40,8 +40,8 @@ public static class Mappers
             case "in/beacon/status":
                 beaconer.RequestAllStatus();
                 return true;
-            case "in/scan/state" when Enum.TryParse<Scan.Messages.State>(payload, true, out var state):
-                scanner.IntendedState = state;
+            case "in/scan/state" when payload is "Started" or "Stopped":
+                scanner.IntendedState = Enum.Parse<Scan.Messages.State>(payload);
                 return true;
             case "in/scan/interval" when int.TryParse(payload, out var millis) && millis > 0:
                 scanner.IntendedScanInterval = TimeSpan.FromMilliseconds(millis);
@@ -54,7 +54,8 @@ public static class Mappers
     }
 
     /// <summary>
-    /// SensorDataHeader.sensorType tells which sensor data class the same JSON holds.
+    /// SensorDataHeader.sensorType tells which sensor data class the same JSON holds. A CurrentUser
+    /// without a username can't be encoded, so it is not understood.
     /// </summary>
     private static object? ToSensorData(string payload)
     {
@@ -62,7 +63,7 @@ public static class Mappers
         {
             return JsonSerializer.Deserialize<SensorDataHeader>(payload, JsonOptions)?.sensorType switch
             {
-                SsidMessaging.SensorDataType.CurrentUser => JsonSerializer.Deserialize<SensorDataCurrentUser>(payload, JsonOptions),
+                SsidMessaging.SensorDataType.CurrentUser => JsonSerializer.Deserialize<SensorDataCurrentUser>(payload, JsonOptions) is { username: not null } user ? user : null,
                 SsidMessaging.SensorDataType.ActionCommandAck => JsonSerializer.Deserialize<SensorDataActionCommandAck>(payload, JsonOptions),
                 _ => null,
             };

@@ -84,12 +84,17 @@ internal class StartedScanner(ScanInterface scanInterface, ScannerCommonState co
 
 internal class AbortedScanner(ScannerCommonState commonState) : Scanner(commonState)
 {
+    /// <summary>
+    /// One handler for the life of the process, so it logs the whole network state once, then
+    /// only its changes.
+    /// </summary>
+    private static readonly IScanAbortHandler abortHandler = new ScanAbortHandler();
+
     protected override State State => State.Aborted;
 
     public override async Task<Scanner?> Run()
     {
         await Announce();
-        IScanAbortHandler abortHandler = new ScanAbortHandler();
         while (true)
         {
             var result = await abortHandler.AttemptResolution();

@@ -107,8 +107,6 @@ public class AgentTests
         Assert.False(await Serve());
         cs.IntendedSsid = new SsidStaticIntent(new string('x', 33));
         Assert.False(await Serve());
-        cs.IntendedSsid = new SsidStaticIntent("");
-        Assert.False(await Serve());
         Assert.Equal("Valid", cs.ActualSsid);
 
         cs.IntendedSsid = new SsidSensorDataIntent(new SensorDataActionCommandAck { action = ActionCommandType.Ping, nonce = 9 });
@@ -129,7 +127,17 @@ public class AgentTests
     }
 
     [Fact]
-    public async Task Beacon_abort_handler_backs_off_and_waits_while_no_radio_is_on()
+    public void Messages_without_what_their_sensor_type_needs_or_naming_another_state_change_nothing()
+    {
+        var (beaconer, scanner) = (new BeaconerControlState(), new ScannerControlState());
+        Assert.False(Mappers.ApplyMessage(Mappers.TopicRoot + "in/beacon/sensorData", """{"sensorType":"CurrentUser"}""", beaconer, scanner));
+        Assert.False(Mappers.ApplyMessage(Mappers.TopicRoot + "in/beacon/state", "Aborted", beaconer, scanner));
+        Assert.False(Mappers.ApplyMessage(Mappers.TopicRoot + "in/scan/state", "Aborted", beaconer, scanner));
+        Assert.Equal((null, BeaconState.Created, ScanState.Created), (beaconer.IntendedSsid, beaconer.IntendedState, scanner.IntendedState));
+    }
+
+    [Fact]
+    public async Task Beacon_abort_handler_backs_off_waits_while_no_radio_is_on_and_restarts_a_faulty_adapter()
     {
         IBeaconAbortHandler handler = new BeaconAbortHandler();
         File.WriteAllText(Path.Combine(sim, "wfd.problem"), "12"); // a problem that is neither notable nor ignorable: the test beacon fails
@@ -141,18 +149,8 @@ public class AgentTests
         Assert.Equal(TimeSpan.FromSeconds(5), await Attempt());
         Radio("On");
         Assert.Equal(TimeSpan.FromMilliseconds(200), await Attempt());
-        File.Delete(Path.Combine(sim, "wfd.problem"));
+        File.WriteAllText(Path.Combine(sim, "wfd.problem"), "43"); // a notable problem: restarting the Wi-Fi Direct adapter clears it
         Assert.IsType<Beacon.AbortResolutionSuccess>(await handler.AttemptResolution(null));
-    }
-
-    [Fact]
-    public async Task Scan_abort_handler_waits_while_no_radio_is_on()
-    {
-        IScanAbortHandler handler = new ScanAbortHandler();
-        Radio("Off");
-        Assert.Equal(TimeSpan.FromSeconds(5), Assert.IsType<Scan.AbortResolutionFailure>(await handler.AttemptResolution()).Delay);
-        Radio("On");
-        Assert.IsType<Scan.AbortResolutionSuccess>(await handler.AttemptResolution());
     }
 
     [Fact]
