@@ -23,6 +23,7 @@ namespace EvdaraWService
         private string wifiAgentProcessName = "evdaraWifiAgent";
         private string evdaraOldProcessName = "evdara";
         private string evdaraOld2ProcessName = "ttr_cloud_windows";
+        private bool stopped = false;
 
         public EvdaraService()
         {
@@ -74,29 +75,36 @@ namespace EvdaraWService
             // Disabled first so that a pass slower than 15 s does not overlap the next tick.
             timer.Enabled = false;
 
-            Logger.LogByID(1002);
-
-            try
+            // OnStop takes the same lock, so it waits for a running pass, and no pass runs after it.
+            lock (timer)
             {
-                // User-owned copies are ended before counting. The checks below then see only
-                // SYSTEM or ownerless copies, and they restart a missing agent in the same pass.
-                killUserProcess(healthProcessName);
-                killUserProcess(wifiAgentProcessName);
+                if (stopped) return;
+                try
+                {
+                    Logger.LogByID(1002);
+
+                    // User-owned copies are ended before counting. The checks below then see only
+                    // SYSTEM or ownerless copies, and they restart a missing agent in the same pass.
+                    killUserProcess(healthProcessName);
+                    killUserProcess(wifiAgentProcessName);
 
 
-                // Only these two agents are restarted. The others are only ended at start and
-                // stop.
-                CheckIfProcessRunningThenStart(healthProcessName, 1801);
-                CheckIfProcessRunningThenStart(wifiAgentProcessName, 1802);
+                    // Only these two agents are restarted. The others are only ended at start and
+                    // stop.
+                    CheckIfProcessRunningThenStart(healthProcessName, 1801);
+                    CheckIfProcessRunningThenStart(wifiAgentProcessName, 1802);
+                }
+                catch (Exception error)
+                {
+                    Logger.LogByID(1402, new string[] { error.ToString() });
+                }
+                finally
+                {
+                    timer.Enabled = true;
+                }
+
+                Logger.LogByID(1003);
             }
-            catch (Exception error)
-            {
-                Logger.LogByID(1402, new string[] { error.ToString() });
-            }
-
-            Logger.LogByID(1003);
-
-            timer.Enabled = true;
         }
 
         private void CheckIfProcessRunningThenStart(string processName, int eventId)
@@ -227,19 +235,23 @@ namespace EvdaraWService
         /// </summary>
         public string GetProcessOwner(int processId)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
-            ManagementObjectCollection processList = searcher.Get();
-
-            foreach (ManagementObject obj in processList)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId))
+            using (ManagementObjectCollection processList = searcher.Get())
             {
-                string[] argList = new string[] { string.Empty, string.Empty };
-                // GetOwner fills argList with the user and then the domain. A return of 0 means
-                // success.
-                int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", argList));
-
-                if (returnVal == 0)
+                foreach (ManagementObject obj in processList)
                 {
-                    return argList[0];
+                    using (obj)
+                    {
+                        string[] argList = new string[] { string.Empty, string.Empty };
+                        // GetOwner fills argList with the user and then the domain. A return of 0 means
+                        // success.
+                        int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", argList));
+
+                        if (returnVal == 0)
+                        {
+                            return argList[0];
+                        }
+                    }
                 }
             }
 
@@ -286,9 +298,13 @@ namespace EvdaraWService
             {
                 Logger.LogByID(1021);
 
-                // Stops new ticks before ending agents so that a pass does not restart them. A
-                // pass already running is not waited for.
-                timer.Enabled = false;
+                // Waits for a running pass and stops new ones before ending agents, so that no
+                // pass restarts them.
+                lock (timer)
+                {
+                    stopped = true;
+                    timer.Enabled = false;
+                }
 
                 killAllProcess(brokerProcessName);
                 killAllProcess(healthProcessName);

@@ -14,11 +14,14 @@ namespace EvdaraWService
         /// </summary>
         public static IList<Process> GetChildProcesses(this Process process)
         {
-            return new ManagementObjectSearcher(string.Format("Select * From Win32_Process Where ParentProcessID={0}", process.Id))
-              .Get()
-              .Cast<ManagementObject>()
-              .Select(mo => Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])))
-              .ToList();
+            using (var searcher = new ManagementObjectSearcher(string.Format("Select * From Win32_Process Where ParentProcessID={0}", process.Id)))
+            using (var processList = searcher.Get())
+            {
+                return processList
+                  .Cast<ManagementObject>()
+                  .Select(mo => { using (mo) { return Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])); } })
+                  .ToList();
+            }
         }
     }
 }

@@ -33,16 +33,16 @@ public static class BeaconerMain
         // processing wakes the next wait.
         controlState.StatusRequested.Reset();
         if (controlState.StateRequested) {
-            await notificationChannel.Writer.WriteAsync(new StateNotification(state));
             controlState.StateRequested = false;
+            await notificationChannel.Writer.WriteAsync(new StateNotification(state));
         }
         if (controlState.SsidRequested) {
-            await notificationChannel.Writer.WriteAsync(new SsidNotification(controlState.ActualSsid ?? ""));
             controlState.SsidRequested = false;
+            await notificationChannel.Writer.WriteAsync(new SsidNotification(controlState.ActualSsid ?? ""));
         }
         if (controlState.MacRequested) {
-            await notificationChannel.Writer.WriteAsync(new MacNotification(controlState.ActualMac));
             controlState.MacRequested = false;
+            await notificationChannel.Writer.WriteAsync(new MacNotification(controlState.ActualMac));
         }
         controlState.IntentChanged.Reset();
         var nextSsidIntent = controlState.IntendedSsid;
@@ -126,10 +126,10 @@ public static class BeaconerMain
                 st.ControlState.ActualMac = WifiDirectBeaconInterface.GetMacAddress();
                 await Task.Delay(100); // sometimes it takes a while for MAC to detect interface?
                 if (!await beaconInterface.StopBeacon()) {
-                    beaconer = new AbortedBeaconer(null, st);
+                    beaconer = new AbortedBeaconer(beaconInterface, st);
                 }
             } else {
-                beaconer = new AbortedBeaconer(null, st);
+                beaconer = new AbortedBeaconer(beaconInterface, st);
             }
         }
 

@@ -34,13 +34,13 @@ namespace Evdara.WifiAgent.Scan
             controlState.StatusRequested.Reset();
             if (controlState.StateRequested)
             {
-                await notificationChannel.Writer.WriteAsync(new StateNotification(state));
                 controlState.StateRequested = false;
+                await notificationChannel.Writer.WriteAsync(new StateNotification(state));
             }
             if (controlState.IntervalRequested && controlState.ActualScanInterval is not null)
             {
-                await notificationChannel.Writer.WriteAsync(new IntervalNotification(controlState.ActualScanInterval.Value));
                 controlState.IntervalRequested = false;
+                await notificationChannel.Writer.WriteAsync(new IntervalNotification(controlState.ActualScanInterval.Value));
             }
             controlState.IntentChanged.Reset();
             var currentInterval = controlState.IntendedScanInterval;

@@ -112,11 +112,17 @@ public class CoreTests
     }
 
     [Fact]
-    public void LoadEvdaraData_takes_the_key_once_the_file_is_there_and_changed()
+    public void Settings_take_the_mqtt_section_and_the_key_once_its_file_is_there_and_changed()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "evdaraData.json");
         var shipped = File.ReadAllText(path);
+        var publicPath = Path.Combine(AppContext.BaseDirectory, "config.json");
+        var shippedPublic = File.ReadAllText(publicPath);
+        File.WriteAllText(publicPath, """{"mqtt":{"host":"broker.test","port":1999,"qos":2}}""");
         var config = new Config();
+        File.WriteAllText(publicPath, shippedPublic);
+        var mqtt = config.Public!.Mqtt!;
+        Assert.Equal(("broker.test", 1999, (ushort)2, 1000), (mqtt.Host, mqtt.Port, mqtt.Qos, mqtt.ReconnectPeriod));
         File.Delete(path);
         try
         {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace System.Management
 {
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly IDictionary<string, object> properties;
         private readonly Func<string, object[], object> invoke;
@@ -28,6 +28,13 @@ namespace System.Management
         {
             if (invoke == null) throw new NotSupportedException(methodName);
             return invoke(methodName, args);
+        }
+
+        /// <summary>
+        /// Nothing to release: the stand-in holds no WMI handles.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

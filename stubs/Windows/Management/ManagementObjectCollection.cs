@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace System.Management
 {
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -17,6 +17,13 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
+        }
+
+        /// <summary>
+        /// Nothing to release: the stand-in holds no WMI handles.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

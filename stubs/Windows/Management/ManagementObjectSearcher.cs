@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex QueryForm = new Regex(
             @"^\s*select\s+\*\s+from\s+(\w+)(?:\s+where\s+(\w+)\s*=\s*'?([^']*?)'?)?\s*$", RegexOptions.IgnoreCase);
@@ -44,6 +44,13 @@ namespace System.Management
                 rows = rows.Where(row => string.Equals(Convert.ToString(row[query.Groups[2].Value]), query.Groups[3].Value, StringComparison.OrdinalIgnoreCase));
             }
             return new ManagementObjectCollection(rows.ToList());
+        }
+
+        /// <summary>
+        /// Nothing to release: the stand-in holds no WMI handles.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

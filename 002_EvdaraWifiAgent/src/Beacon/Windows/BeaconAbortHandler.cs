@@ -140,7 +140,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
                 return await BackoffOrRemediate(null, L);
             }
             //https://learn.microsoft.com/en-us/answers/questions/6765/wifidirectadvertisementpublisher-stop()-semantics
-            //Once Start is called, disposing the resource won't actually shut down the Beacon!
+            //Once Start is called, dropping the publisher won't actually shut down the Beacon; only Stop does, which Dispose calls!
             WifiDirectBeaconInterface.GetMacAddress();
             //Fetch the MAC address for this SSID before stopping
 

@@ -51,11 +51,13 @@ namespace Evdara.WifiAgent.Beacon.Windows
             }
         }
         /// <summary>
-        /// After Dispose, every member that dereferences WfdPublisher throws. StopBeacon,
-        /// UpdateSsid and the health checks do not catch that first dereference.
+        /// Stops a started publisher, which otherwise keeps advertising. After Dispose, every
+        /// member that dereferences WfdPublisher throws. StopBeacon, UpdateSsid and the health
+        /// checks do not catch that first dereference.
         /// </summary>
         public void Dispose()
         {
+            if (WfdPublisher?.Status == WiFiDirectAdvertisementPublisherStatus.Started) WfdPublisher.Stop();
             WfdPublisher = null;
         }
         public async Task<bool> StartBeacon(string ssid)
@@ -99,8 +101,8 @@ namespace Evdara.WifiAgent.Beacon.Windows
         {
 
 
-            // An already stopped publisher succeeds immediately without calling Stop.
-            if (WfdPublisher!.Status == WiFiDirectAdvertisementPublisherStatus.Stopped)
+            // An already stopped or never started publisher succeeds immediately without calling Stop.
+            if (WfdPublisher!.Status is WiFiDirectAdvertisementPublisherStatus.Stopped or WiFiDirectAdvertisementPublisherStatus.Created)
             {
                 return true;
             }
