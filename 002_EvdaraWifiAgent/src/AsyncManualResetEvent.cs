@@ -6,12 +6,12 @@ namespace Evdara.WifiAgent
     public class AsyncManualResetEvent
     {
         private volatile TaskCompletionSource<bool> tcs;
-        public AsyncManualResetEvent(bool e = false)
+        public AsyncManualResetEvent(bool initialState = false)
         {
             // Continuations run asynchronously, so Set never runs waiters inline on its own
             // thread.
             tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            if (e)
+            if (initialState)
             {
                 tcs.TrySetResult(true);
             }

@@ -7,7 +7,7 @@ namespace Evdara.WifiAgent.Beacon;
 /// One state of the beaconer. Run works in that state until the state changes and returns the
 /// next one; BeaconerMain runs them in turn.
 /// </summary>
-internal abstract class Beaconer(IBeaconInterface? beaconInterface, BeaconCommonState st)
+internal abstract class Beaconer(IBeaconInterface? beaconInterface, BeaconCommonState commonState)
 {
     /// <summary>
     /// How long a state waits for an intent or request before it checks the beacon's health again.
@@ -15,8 +15,8 @@ internal abstract class Beaconer(IBeaconInterface? beaconInterface, BeaconCommon
     protected static readonly TimeSpan HealthCheckInterval = TimeSpan.FromSeconds(5);
 
     protected IBeaconInterface? BeaconInterface { get; } = beaconInterface;
-    protected BeaconCommonState St { get; } = st;
-    protected BeaconerControlState ControlState => St.ControlState;
+    protected BeaconCommonState CommonState { get; } = commonState;
+    protected BeaconerControlState ControlState => CommonState.ControlState;
     protected abstract State State { get; }
 
     public abstract Task<Beaconer?> Run();
@@ -28,10 +28,10 @@ internal abstract class Beaconer(IBeaconInterface? beaconInterface, BeaconCommon
     {
         ControlState.ActualState = State;
         Logger.LogByID(54003, State.ToString().ToLowerInvariant());
-        await St.NotificationChannel.Writer.WriteAsync(new StateNotification(State));
+        await CommonState.NotificationChannel.Writer.WriteAsync(new StateNotification(State));
     }
 
-    protected Task<bool> ServeRequests() => BeaconerMain.ServeRequests(ControlState, St.NotificationChannel, St.SsidCodec, State);
+    protected Task<bool> ServeRequests() => BeaconerMain.ServeRequests(ControlState, CommonState.NotificationChannel, CommonState.SsidCodec, State);
 
     protected Task Wait(TimeSpan timeout) => Task.WhenAny(Task.Delay(timeout), ControlState.IntentChanged.WaitAsync(), ControlState.StatusRequested.WaitAsync());
 
@@ -44,12 +44,12 @@ internal abstract class Beaconer(IBeaconInterface? beaconInterface, BeaconCommon
         if (mac != null && !mac.Equals(ControlState.ActualMac))
         {
             ControlState.ActualMac = mac;
-            await St.NotificationChannel.Writer.WriteAsync(new MacNotification(mac));
+            await CommonState.NotificationChannel.Writer.WriteAsync(new MacNotification(mac));
         }
     }
 }
 
-internal class StoppedBeaconer(IBeaconInterface beaconInterface, BeaconCommonState st) : Beaconer(beaconInterface, st)
+internal class StoppedBeaconer(IBeaconInterface beaconInterface, BeaconCommonState commonState) : Beaconer(beaconInterface, commonState)
 {
     protected override State State => State.Stopped;
 
@@ -63,21 +63,21 @@ internal class StoppedBeaconer(IBeaconInterface beaconInterface, BeaconCommonSta
             {
                 if (!await BeaconInterface!.StartBeacon(ControlState.ActualSsid!))
                 {
-                    return new AbortedBeaconer(BeaconInterface, St);
+                    return new AbortedBeaconer(BeaconInterface, CommonState);
                 }
                 await ReportMac();
-                return new StartedBeaconer(BeaconInterface, St);
+                return new StartedBeaconer(BeaconInterface, CommonState);
             }
             if (!await BeaconInterface!.IsHealthyAndStopped())
             {
-                return new AbortedBeaconer(BeaconInterface, St);
+                return new AbortedBeaconer(BeaconInterface, CommonState);
             }
             await Wait(HealthCheckInterval);
         }
     }
 }
 
-internal class StartedBeaconer(IBeaconInterface beaconInterface, BeaconCommonState st) : Beaconer(beaconInterface, st)
+internal class StartedBeaconer(IBeaconInterface beaconInterface, BeaconCommonState commonState) : Beaconer(beaconInterface, commonState)
 {
     protected override State State => State.Started;
 
@@ -90,24 +90,24 @@ internal class StartedBeaconer(IBeaconInterface beaconInterface, BeaconCommonSta
             {
                 if (!await BeaconInterface!.UpdateSsid(ControlState.ActualSsid!))
                 {
-                    return new AbortedBeaconer(BeaconInterface, St);
+                    return new AbortedBeaconer(BeaconInterface, CommonState);
                 }
                 await ReportMac();
             }
             if (ControlState.IntendedState == State.Stopped)
             {
-                return await BeaconInterface!.StopBeacon() ? new StoppedBeaconer(BeaconInterface, St) : new AbortedBeaconer(BeaconInterface, St);
+                return await BeaconInterface!.StopBeacon() ? new StoppedBeaconer(BeaconInterface, CommonState) : new AbortedBeaconer(BeaconInterface, CommonState);
             }
             if (!await BeaconInterface!.IsHealthyAndStarted())
             {
-                return new AbortedBeaconer(BeaconInterface, St);
+                return new AbortedBeaconer(BeaconInterface, CommonState);
             }
             await Wait(HealthCheckInterval);
         }
     }
 }
 
-internal class AbortedBeaconer(IBeaconInterface? beaconInterface, BeaconCommonState st) : Beaconer(beaconInterface, st)
+internal class AbortedBeaconer(IBeaconInterface? beaconInterface, BeaconCommonState commonState) : Beaconer(beaconInterface, commonState)
 {
     /// <summary>
     /// One handler for the life of the process, so its counters and backoff carry over from one
@@ -126,7 +126,7 @@ internal class AbortedBeaconer(IBeaconInterface? beaconInterface, BeaconCommonSt
             var result = await abortHandler.AttemptResolution(beaconInterface);
             if (result is AbortResolutionSuccess)
             {
-                return new StoppedBeaconer(result.FinalBeaconInterface!, St);
+                return new StoppedBeaconer(result.FinalBeaconInterface!, CommonState);
             }
             beaconInterface = result.FinalBeaconInterface;
             // Requests and SSID intents are still served while the next attempt is due.

@@ -19,7 +19,7 @@ public record BeaconInterfaceNotification;
 
 internal interface IBeaconAbortHandler
 {
-    Task<AbortResolutionResult> AttemptResolution(IBeaconInterface? e);
+    Task<AbortResolutionResult> AttemptResolution(IBeaconInterface? beaconInterface);
 }
 
 /// <summary>
@@ -30,4 +30,4 @@ internal record AbortResolutionResult(IBeaconInterface? FinalBeaconInterface);
 /// <summary>
 /// The attempt failed; the handler is called again after Delay.
 /// </summary>
-internal record AbortResolutionFailure(IBeaconInterface? E, TimeSpan Delay) : AbortResolutionResult(E);
+internal record AbortResolutionFailure(IBeaconInterface? FinalBeaconInterface, TimeSpan Delay) : AbortResolutionResult(FinalBeaconInterface);

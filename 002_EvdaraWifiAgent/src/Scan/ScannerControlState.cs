@@ -39,8 +39,8 @@ namespace Evdara.WifiAgent.Scan
         {
             get
             {
-                var millis = Volatile.Read(ref intendedScanTicks);
-                return millis < 0 ? null : TimeSpan.FromTicks(millis);
+                var ticks = Volatile.Read(ref intendedScanTicks);
+                return ticks < 0 ? null : TimeSpan.FromTicks(ticks);
             }
             set
             {
@@ -61,8 +61,8 @@ namespace Evdara.WifiAgent.Scan
         {
             get
             {
-                var millis = Volatile.Read(ref actualScanTicks);
-                return millis < 0 ? null : TimeSpan.FromTicks(millis);
+                var ticks = Volatile.Read(ref actualScanTicks);
+                return ticks < 0 ? null : TimeSpan.FromTicks(ticks);
             }
             set => Volatile.Write(ref actualScanTicks, value?.Ticks ?? -1);
         }

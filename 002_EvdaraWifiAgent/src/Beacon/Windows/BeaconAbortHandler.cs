@@ -18,25 +18,25 @@ namespace Evdara.WifiAgent.Beacon.Windows
         private int failuresWithNoProblemsDetected;
         private int tooManyAdaptersCycles;
 
-        public async Task<AbortResolutionResult> AttemptResolution(IBeaconInterface e)
+        public async Task<AbortResolutionResult> AttemptResolution(IBeaconInterface beaconInterface)
         {
             // The stopped beacon is released before the adapters are inspected or restarted.
-            e?.Dispose();
-            var L = await NetworkSummary.GetSummary();
+            beaconInterface?.Dispose();
+            var summary = await NetworkSummary.GetSummary();
 
             if (_lastSummary == null)
             {
-                LogNetworkState(L);
+                LogNetworkState(summary);
             }
             else
             {
-                LogNetworkChange(_lastSummary, L);
+                LogNetworkChange(_lastSummary, summary);
             }
             // Stored so the next call logs the network state only when it differs.
-            _lastSummary = L;
+            _lastSummary = summary;
 
             //If no adapters are RadioStateOn, that's even worse
-            if (!L.PhysicalInterfaces.Any(x => x.RadioState == RadioState.On))
+            if (!summary.PhysicalInterfaces.Any(x => x.RadioState == RadioState.On))
             {
                 if (!_startOfNoActivePhysicalAdapters.HasValue)
                 {
@@ -60,7 +60,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
                 _startOfNoActivePhysicalAdapters = null;
             }
             //Restart any physical adapter with more than two Wifi Direct interfaces that Windows has given a error code to, with a limit of three attempts
-            var misbehavingVirtualAdapters = from x in L.VirtualInterfaces
+            var misbehavingVirtualAdapters = from x in summary.VirtualInterfaces
                                              where x.ParentSummary?.ProblemCode != null
                                              && !DeviceTree.IGNORABLE_DEVICE_PROBLEM_CODES.Contains(x.ParentSummary.ProblemCode.Value)
                                              where x.ProblemCode != null
@@ -94,7 +94,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
             }
             tooManyAdaptersCycles = 0;
             //Restart any Wifi Direct interfaces that Windows has given a error code to
-            foreach (var wifiDirectAdapter in L.VirtualInterfaces)
+            foreach (var wifiDirectAdapter in summary.VirtualInterfaces)
             {
                 var status = DeviceTree.GetDeviceStatusAndProblemCode(wifiDirectAdapter.Id);
                 if (status.ProblemCode != null && DeviceTree.NOTABLE_PROBLEM_CODES.Contains(status.ProblemCode.Value))
@@ -109,7 +109,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
 
             // Status is read again after the restarts above. A parent is restarted only if one of
             // its Wi-Fi Direct interfaces still has a notable problem code.
-            var misbehavingPhysicalAdapters = (from wifiDirectAdapter in L.VirtualInterfaces
+            var misbehavingPhysicalAdapters = (from wifiDirectAdapter in summary.VirtualInterfaces
                                               let status = DeviceTree.GetDeviceStatusAndProblemCode(wifiDirectAdapter.Id)
                                               where status.ProblemCode != null && DeviceTree.NOTABLE_PROBLEM_CODES.Contains(status.ProblemCode.Value)
                                               select wifiDirectAdapter.ParentSummary?.Id).Where(x => x != null).ToHashSet();
@@ -120,7 +120,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
                 DeviceTree.TryDisableDevice(physicalAdapter);
                 await Task.Delay(100);
                 DeviceTree.TryEnableDevice(physicalAdapter);
-            };
+            }
             if (misbehavingPhysicalAdapters.Any()) {
                 failuresWithNoProblemsDetected = 0;
                 return new AbortResolutionFailure(null, TimeSpan.FromMinutes(2));
@@ -131,13 +131,13 @@ namespace Evdara.WifiAgent.Beacon.Windows
             if (resource == null)
             {
                 Logger.LogByID(54407, ["Initialize"]);
-                return await BackoffOrRemediate(null, L);
+                return await BackoffOrRemediate(null, summary);
             }
             if ((await resource.StartBeacon(testSsid)) == false)
             {
                 Logger.LogByID(54407, ["Start"]);
                 resource.Dispose();
-                return await BackoffOrRemediate(null, L);
+                return await BackoffOrRemediate(null, summary);
             }
             //https://learn.microsoft.com/en-us/answers/questions/6765/wifidirectadvertisementpublisher-stop()-semantics
             //Once Start is called, dropping the publisher won't actually shut down the Beacon; only Stop does, which Dispose calls!
@@ -150,29 +150,29 @@ namespace Evdara.WifiAgent.Beacon.Windows
             {
                 Logger.LogByID(54407, ["Stop"]);
                 resource.Dispose();
-                return await BackoffOrRemediate(null, L);
+                return await BackoffOrRemediate(null, summary);
             }
-            LogNetworkState(L);
+            LogNetworkState(summary);
             return new AbortResolutionSuccess(resource);
         }
-        private static void LogNetworkChange(NetworkSummary LastRun, NetworkSummary CurrentRun)
+        private static void LogNetworkChange(NetworkSummary lastRun, NetworkSummary currentRun)
         {
             // The counts are compared first, so Zip, which stops at the shorter list, still
             // compares every pair here.
-            var hasChanged = LastRun.PhysicalInterfaces.Count != CurrentRun.PhysicalInterfaces.Count ||
-            LastRun.VirtualInterfaces.Count != CurrentRun.VirtualInterfaces.Count
-             || LastRun.PhysicalInterfaces.Zip(CurrentRun.PhysicalInterfaces).Any(x => x.First != x.Second) ||
-             LastRun.VirtualInterfaces.Zip(CurrentRun.VirtualInterfaces).Any(x => x.First != x.Second);
+            var hasChanged = lastRun.PhysicalInterfaces.Count != currentRun.PhysicalInterfaces.Count ||
+            lastRun.VirtualInterfaces.Count != currentRun.VirtualInterfaces.Count
+             || lastRun.PhysicalInterfaces.Zip(currentRun.PhysicalInterfaces).Any(x => x.First != x.Second) ||
+             lastRun.VirtualInterfaces.Zip(currentRun.VirtualInterfaces).Any(x => x.First != x.Second);
             if (hasChanged)
             {
-                LogNetworkState(CurrentRun);
+                LogNetworkState(currentRun);
             }
         }
-        public static void LogNetworkState(NetworkSummary L)
+        public static void LogNetworkState(NetworkSummary summary)
         {
-            var physicalInterfaces = L.PhysicalInterfaces.Select(x => $"{{\"name\": \"{x.Name}\", \"guid\": \"{x.Guid}\", \"mac\": \"{x.MacAddress}\", \"deviceStatus\": \"{x.DeviceStatus}\", \"problemCode\": \"{x.ProblemCode}\", \"status\": \"{x.OperationalStatus}\", \"radioState\": \"{x.RadioState}\"}}").ToList();
-            var wifD = L.VirtualInterfaces.Select(x => $"{{\"name\": \"{x.Name}\", \"guid\": \"{x.Guid}\", \"mac\": \"{x.MacAddress}\", \"deviceStatus\": \"{x.DeviceStatus}\", \"problemCode\": \"{x.ProblemCode}\", \"status\": \"{x.OperationalStatus}\", \"physicalInterface\": \"{x.ParentSummary?.Guid}\"}}").ToList();
-            var networkDetails = $"{{\"physicalInterfaces\": [{string.Join(',', physicalInterfaces)}], \"wifiDirectInterfaces\": [{string.Join(',', wifD)}]}}";
+            var physicalInterfaces = summary.PhysicalInterfaces.Select(x => $"{{\"name\": \"{x.Name}\", \"guid\": \"{x.Guid}\", \"mac\": \"{x.MacAddress}\", \"deviceStatus\": \"{x.DeviceStatus}\", \"problemCode\": \"{x.ProblemCode}\", \"status\": \"{x.OperationalStatus}\", \"radioState\": \"{x.RadioState}\"}}").ToList();
+            var wifiDirectInterfaces = summary.VirtualInterfaces.Select(x => $"{{\"name\": \"{x.Name}\", \"guid\": \"{x.Guid}\", \"mac\": \"{x.MacAddress}\", \"deviceStatus\": \"{x.DeviceStatus}\", \"problemCode\": \"{x.ProblemCode}\", \"status\": \"{x.OperationalStatus}\", \"physicalInterface\": \"{x.ParentSummary?.Guid}\"}}").ToList();
+            var networkDetails = $"{{\"physicalInterfaces\": [{string.Join(',', physicalInterfaces)}], \"wifiDirectInterfaces\": [{string.Join(',', wifiDirectInterfaces)}]}}";
             Logger.LogByID(54004, [networkDetails]);
         }
 
@@ -182,7 +182,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
         /// </summary>
         private string testSsid = Guid.NewGuid().ToString()[30..];
         private async Task<AbortResolutionResult> BackoffOrRemediate(
-           IBeaconInterface e,
+           IBeaconInterface beaconInterface,
            NetworkSummary currentNetworkSummary)
         {
             // Problem checks found nothing yet the beacon failed, so wait before the next try.
@@ -191,7 +191,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
             {
                 var backoffTime = TimeSpan.FromMilliseconds(BACKOFF_INTERVALS[failuresWithNoProblemsDetected]);
                 failuresWithNoProblemsDetected++;
-                return new AbortResolutionFailure(e, backoffTime);
+                return new AbortResolutionFailure(beaconInterface, backoffTime);
             }
             // The counter runs 0-3 for the plain backoffs (200, 400, 800, 1600 ms), 4-7 for the
             // adapter restarts below, and from 8 on it only waits. Nothing here increments it, so
@@ -199,7 +199,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
             if (failuresWithNoProblemsDetected - BACKOFF_INTERVALS.Length > 3)
             {
                 Logger.LogByID(54415);
-                return new AbortResolutionFailure(e, TimeSpan.FromMinutes(2));
+                return new AbortResolutionFailure(beaconInterface, TimeSpan.FromMinutes(2));
             }
 
             // This covers every parent of any Wi-Fi Direct interface, not only faulty ones. All of
@@ -210,12 +210,12 @@ namespace Evdara.WifiAgent.Beacon.Windows
             {
                 Logger.LogByID(54009, [physicalAdapter]);
                 DeviceTree.TryDisableDevice(physicalAdapter);
-            };
+            }
             await Task.Delay(1000);
             foreach (var physicalAdapter in misbehavingPhysicalAdapters)
             {
                 DeviceTree.TryEnableDevice(physicalAdapter);
-            };
+            }
             failuresWithNoProblemsDetected++;
             return new AbortResolutionFailure(null, TimeSpan.FromMinutes(2));
         }

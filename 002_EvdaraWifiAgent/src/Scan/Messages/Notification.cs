@@ -6,7 +6,7 @@ namespace Evdara.WifiAgent.Scan.Messages;
 /// _all_ messages exchanged within the system.
 ///
 /// This is relevant when we're trying to trace something down as
-/// debugging amorous message chains can be very difficult when its
+/// debugging amorphous message chains can be very difficult when its
 /// just not exactly clear by _inspection_ which were presumed to be
 /// externally originated or not.
 ///
