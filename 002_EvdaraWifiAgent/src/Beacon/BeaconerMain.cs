@@ -15,12 +15,12 @@ public static class BeaconerMain
 {
     public static BeaconerContext Start()
     {
-        var cs = new BeaconerControlState();
+        var controlState = new BeaconerControlState();
         // Unbounded so the loop never waits on a slow listener; the channel is completed only when
         // the loop ends.
-        var c = System.Threading.Channels.Channel.CreateUnbounded<Messages.Notification>();
-        var t = Task.Run(() => Run(cs, c));
-        return new BeaconerContext(cs, c.Reader, t);
+        var notificationChannel = System.Threading.Channels.Channel.CreateUnbounded<Messages.Notification>();
+        var task = Task.Run(() => Run(controlState, notificationChannel));
+        return new BeaconerContext(controlState, notificationChannel.Reader, task);
     }
 
     /// <summary>
@@ -105,31 +105,31 @@ public static class BeaconerMain
             await ServeRequests(controlState, notificationChannel, ssidCodec, Messages.State.Created);
             // Wakes on intent change, status request, or after at most one second so the key load
             // is retried.
-            await Task.WhenAny([.. new Task[] { Task.Delay(1000), controlState.IntentChanged.WaitAsync(), controlState.StatusRequested.WaitAsync() }]);
+            await Task.WhenAny(Task.Delay(1000), controlState.IntentChanged.WaitAsync(), controlState.StatusRequested.WaitAsync());
         }
 
-        var st = new BeaconCommonState { ControlState = controlState, NotificationChannel = notificationChannel, SsidCodec = ssidCodec };
+        var commonState = new BeaconCommonState { ControlState = controlState, NotificationChannel = notificationChannel, SsidCodec = ssidCodec };
 
         Beaconer? beaconer = null;
         if (beaconInterface == null) {
             beaconInterface = await WifiDirectBeaconInterface.Initialize();
         }
         if (beaconInterface == null) {
-            beaconer = new AbortedBeaconer(null, st);
+            beaconer = new AbortedBeaconer(null, commonState);
         } else {
-            beaconer = new StoppedBeaconer(beaconInterface, st);
+            beaconer = new StoppedBeaconer(beaconInterface, commonState);
         }
         // A MAC is probed here only if the earlier probe failed; any failure here starts in the
         // aborted state.
-        if (st.ControlState.ActualMac == null && beaconInterface != null) {
+        if (commonState.ControlState.ActualMac == null && beaconInterface != null) {
             if (await beaconInterface.StartBeacon(Guid.NewGuid().ToString().Substring(20))) {
-                st.ControlState.ActualMac = WifiDirectBeaconInterface.GetMacAddress();
+                commonState.ControlState.ActualMac = WifiDirectBeaconInterface.GetMacAddress();
                 await Task.Delay(100); // sometimes it takes a while for MAC to detect interface?
                 if (!await beaconInterface.StopBeacon()) {
-                    beaconer = new AbortedBeaconer(beaconInterface, st);
+                    beaconer = new AbortedBeaconer(beaconInterface, commonState);
                 }
             } else {
-                beaconer = new AbortedBeaconer(beaconInterface, st);
+                beaconer = new AbortedBeaconer(beaconInterface, commonState);
             }
         }
 
@@ -140,7 +140,7 @@ public static class BeaconerMain
                 beaconer = await beaconer.Run();
             } catch (Exception x) {
                 Logger.LogByID(54008, x.Message, x.StackTrace ?? "");
-                beaconer = new AbortedBeaconer(null, st);
+                beaconer = new AbortedBeaconer(null, commonState);
             }
         } while (beaconer != null);
 

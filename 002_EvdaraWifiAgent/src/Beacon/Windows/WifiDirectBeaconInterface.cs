@@ -16,7 +16,7 @@ namespace Evdara.WifiAgent.Beacon.Windows
     class WifiDirectBeaconInterface : IBeaconInterface, IDisposable
     {
         System.Threading.Channels.Channel<BeaconInterfaceNotification> notificationChannel = System.Threading.Channels.Channel.CreateUnbounded<BeaconInterfaceNotification>();
-        public ChannelReader<BeaconInterfaceNotification> Notifications => ((Channel<BeaconInterfaceNotification, BeaconInterfaceNotification>)notificationChannel).Reader;
+        public ChannelReader<BeaconInterfaceNotification> Notifications => notificationChannel.Reader;
 
         public WiFiDirectAdvertisementPublisher? WfdPublisher { get; private set; }
         public required TimeSpan StopTimeout { get; init; }
@@ -37,13 +37,12 @@ namespace Evdara.WifiAgent.Beacon.Windows
 
 
 
-                var rv = new WifiDirectBeaconInterface {
+                return new WifiDirectBeaconInterface {
                     WfdPublisher = wfdPublisher,
                     StopTimeout = TimeSpan.FromSeconds(30),
                     StartTimeout = TimeSpan.FromSeconds(3),
                     StopRetryInterval = TimeSpan.FromSeconds(5)
                 };
-                return rv;
             }
             catch (Exception x)
             {
@@ -226,18 +225,18 @@ namespace Evdara.WifiAgent.Beacon.Windows
             var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 
             // Find the Wi-Fi Direct Virtual Adapter
-            var phyOS = networkInterfaces.FirstOrDefault(adapter =>
+            var wifiDirectAdapter = networkInterfaces.FirstOrDefault(adapter =>
                 adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 &&
                 adapter.Description.StartsWith("Microsoft Wi-Fi Direct Virtual Adapter") &&
                 adapter.OperationalStatus == OperationalStatus.Up
             );
 
-            if (phyOS != null)
+            if (wifiDirectAdapter != null)
             {
-                var mac = phyOS.GetPhysicalAddress();
+                var mac = wifiDirectAdapter.GetPhysicalAddress();
                 var macStr = mac.ToString();
-                var macDescription = phyOS.Description;
-                var opStatus = phyOS.OperationalStatus.ToString();
+                var macDescription = wifiDirectAdapter.Description;
+                var opStatus = wifiDirectAdapter.OperationalStatus.ToString();
 
                 // Inserts a colon after every two hex digits, so "A1B2C3D4E5F6" becomes
                 // "A1:B2:C3:D4:E5:F6". An odd-length string would drop its last digit.
