@@ -158,7 +158,7 @@ namespace EvdaraWService
                 }
                 catch (Exception e)
                 {
-                    Logger.LogByID(1404, new string[] { processName, p.Id.ToString(), e.Message.ToString() });
+                    Logger.LogByID(1404, new string[] { processName, p.Id.ToString(), e.Message });
                 }
             }
         }
@@ -186,7 +186,7 @@ namespace EvdaraWService
                 }
                 catch (Exception e)
                 {
-                    Logger.LogByID(1405, new string[] { processName, process.Id.ToString(), e.Message.ToString() });
+                    Logger.LogByID(1405, new string[] { processName, process.Id.ToString(), e.Message });
                 }
             }
         }
@@ -219,7 +219,7 @@ namespace EvdaraWService
                 }
                 catch (Exception e)
                 {
-                    Logger.LogByID(1406, new string[] { p.Id.ToString(), e.Message.ToString() });
+                    Logger.LogByID(1406, new string[] { p.Id.ToString(), e.Message });
                 }
             }
 
@@ -316,7 +316,7 @@ namespace EvdaraWService
             }
             catch (Exception e)
             {
-                Logger.LogByID(1408, new string[] { e.Message.ToString() });
+                Logger.LogByID(1408, new string[] { e.Message });
             }
         }
     }

@@ -63,11 +63,11 @@ namespace EvdaraWService
             return logEntryData;
         }
 
-        internal static Dictionary<int, LogEntryData> keysToInt(Dictionary<string, LogEntryData> lotEntryData)
+        internal static Dictionary<int, LogEntryData> keysToInt(Dictionary<string, LogEntryData> logEntryData)
         {
             var convertedLogStrings = new Dictionary<int, LogEntryData>();
 
-            foreach (var kvp in lotEntryData)
+            foreach (var kvp in logEntryData)
             {
                 if (int.TryParse(kvp.Key, out int intKey))
                 {
@@ -235,7 +235,7 @@ namespace EvdaraWService
             // Check for debug entries and move on if debug is disabled.
             EventLogEntryType severity = ToEventLogEntryType(logData.Severity);
 
-            // The conversion of LogEntrayData to a dynamic type results in incorrect structure so
+            // The conversion of LogEntryData to a dynamic type results in incorrect structure so
             // we use a string replacement escape code technique to allow us to
             // retrieve the correct log string from the yaml file.
             // Example for YAML file string: {0} - [{1}] {2}

@@ -20,7 +20,7 @@ namespace EvdaraWService
             {
                 // Must run before ServiceBase.Run, because every LogByID call reads the LogStrings
                 // this sets.
-                var logStringsData = Logger.ReadYAMLFile("LogEntries.yaml");
+                Logger.ReadYAMLFile("LogEntries.yaml");
 
                 ServiceBase.Run(new EvdaraService());
             }
