@@ -25,9 +25,13 @@ namespace Evdara.WifiAgent.Windows
         /// </summary>
         public record DeviceStatus(string? Status, int? ProblemCode);
 
-        public static DeviceStatus GetDeviceStatusAndProblemCode(string id)
+        public static DeviceStatus GetDeviceStatusAndProblemCode(string id) => StatusOf(Find(id));
+
+        /// <summary>
+        /// Win32_PnPEntity and Win32_NetworkAdapter both carry Status and ConfigManagerErrorCode.
+        /// </summary>
+        internal static DeviceStatus StatusOf(ManagementObject? device)
         {
-            var device = Find(id);
             var code = Convert.ToInt32(device?["ConfigManagerErrorCode"]);
             return new DeviceStatus(device?["Status"] as string, code == 0 ? null : code);
         }

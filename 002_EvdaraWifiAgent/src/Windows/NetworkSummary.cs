@@ -5,8 +5,8 @@ using Windows.Devices.Radios;
 namespace Evdara.WifiAgent.Windows
 {
     /// <summary>
-    /// The Wi-Fi adapters as WMI's Win32_NetworkAdapter, the device tree and the radios report
-    /// them. Records, so that `!=` compares values.
+    /// The Wi-Fi adapters as WMI's Win32_NetworkAdapter, with their device status, and the radios
+    /// report them. Records, so that `!=` compares values.
     /// </summary>
     public record NetworkSummary(List<PhysicalInterfaceSummary> PhysicalInterfaces, List<VirtualInterfaceSummary> VirtualInterfaces)
     {
@@ -38,7 +38,7 @@ namespace Evdara.WifiAgent.Windows
         private static (string Id, string Name, Guid Guid, string MacAddress, string? DeviceStatus, int? ProblemCode, OperationalStatus OperationalStatus) Read(ManagementObject adapter)
         {
             var id = adapter["PNPDeviceID"] as string ?? "";
-            var device = DeviceTree.GetDeviceStatusAndProblemCode(id);
+            var device = DeviceTree.StatusOf(adapter);
             // NetConnectionStatus 2 is Connected.
             var status = Convert.ToInt32(adapter["NetConnectionStatus"]) == 2 ? OperationalStatus.Up : OperationalStatus.Down;
             return (id, adapter["Name"] as string ?? "", adapter["GUID"] is string guid ? Guid.Parse(guid) : Guid.Empty,

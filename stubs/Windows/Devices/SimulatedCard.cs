@@ -142,6 +142,8 @@ namespace Windows.Devices
                 ["NetConnectionID"] = d[3],
                 ["GUID"] = d[4],
                 ["MACAddress"] = d[5],
+                ["ConfigManagerErrorCode"] = (uint)ProblemCode(d[0]),
+                ["Status"] = ProblemCode(d[0]) == 0 ? "OK" : "Error",
                 // 2 connected, 7 media disconnected; the Wi-Fi Direct adapter is up while a publisher runs
                 ["NetConnectionStatus"] = (ushort)(CanBeacon && (d[0] == "wifi" || Beacons().Count > 0) ? 2 : 7),
             }));
